@@ -1,0 +1,3 @@
+namespace MediaManager.Core;
+
+public sealed record NaturalLanguageQueryResult(LibraryQuery Query, string Summary, bool HasStructuredTerms);
