@@ -37,8 +37,8 @@ public static class PhotoDetailsReader
                         var location = gps.GetGeoLocation();
                         if (location is { IsZero: false, Latitude: >= -90 and <= 90, Longitude: >= -180 and <= 180 })
                         {
-                            lat = location.Value.Latitude;
-                            lon = location.Value.Longitude;
+                            lat = location.Latitude;
+                            lon = location.Longitude;
                         }
                         break;
                     case SubIfdDirectory sub:

@@ -2,6 +2,9 @@ using System.Numerics;
 
 namespace MediaManager.Core;
 
+/// <summary>Files that hold one picture: the one to keep, then the copies a review may recycle.</summary>
+public sealed record DuplicateGroup(MediaFile Keeper, IReadOnlyList<MediaFile> Duplicates);
+
 /// <summary>
 /// Finds photos that look alike. A difference hash is a picture's shape, so two
 /// whose fingerprints differ in only a few bits are near-identical; a colour gap

@@ -960,7 +960,7 @@ VALUES($batch,$label,$op,$id,$from,$to,$at)
 """;
         cmd.Parameters.AddWithValue("$batch", batch.Id);
         cmd.Parameters.AddWithValue("$label", batch.Label);
-        cmd.Parameters.AddWithValue("$op", (int)JournalOp.Move);
+        cmd.Parameters.AddWithValue("$op", (int)JournalOp.Moved);
         cmd.Parameters.AddWithValue("$at", DateTime.UtcNow.Ticks);
         cmd.ExecuteNonQuery();
         cmd.CommandText = "DELETE FROM pending_moves WHERE file_id=$id";
@@ -1006,7 +1006,7 @@ INSERT INTO journal(batch,label,op,file_id,from_path,to_path,at) VALUES($batch,$
 """;
                 journal.Parameters.AddWithValue("$batch", batch.Id);
                 journal.Parameters.AddWithValue("$label", batch.Label);
-                journal.Parameters.AddWithValue("$op", (int)JournalOp.MoveDirectory);
+                journal.Parameters.AddWithValue("$op", (int)JournalOp.FolderMoved);
                 journal.Parameters.AddWithValue("$id", 0);
                 journal.Parameters.AddWithValue("$from", fromRoot);
                 journal.Parameters.AddWithValue("$to", toRoot);
@@ -1581,7 +1581,7 @@ WHERE id=$i AND ($modified IS NULL OR (modified=$modified AND size=$size AND pat
         cmd.ExecuteNonQuery();
     }
 
-    public IReadOnlyList<(long Id, ulong Hash, ulong Color)> DHashes()
+    public IReadOnlyList<(long Id, ulong Dhash, ulong Color)> DHashes()
     {
         using var c = Open();
         using var cmd = c.CreateCommand();
@@ -1673,7 +1673,7 @@ WHERE batch=$b AND undone=0 ORDER BY id DESC
 SELECT batch, label, COUNT(*) FROM journal WHERE undone=0
 GROUP BY batch HAVING SUM(CASE WHEN op=$system THEN 1 ELSE 0 END)=0 ORDER BY MAX(id) DESC LIMIT 1
 """;
-        cmd.Parameters.AddWithValue("$system", (int)JournalOp.SystemRecycle);
+        cmd.Parameters.AddWithValue("$system", (int)JournalOp.SystemRecycled);
         using var r = cmd.ExecuteReader();
         return r.Read() ? new BatchInfo(r.GetString(0), r.GetString(1), r.GetInt32(2)) : null;
     }
@@ -1684,7 +1684,7 @@ GROUP BY batch HAVING SUM(CASE WHEN op=$system THEN 1 ELSE 0 END)=0 ORDER BY MAX
         using var cmd = c.CreateCommand();
         cmd.CommandText = "SELECT EXISTS(SELECT 1 FROM journal WHERE batch=$batch AND op=$op)";
         cmd.Parameters.AddWithValue("$batch", batchId);
-        cmd.Parameters.AddWithValue("$op", (int)JournalOp.SystemRecycle);
+        cmd.Parameters.AddWithValue("$op", (int)JournalOp.SystemRecycled);
         return (long)cmd.ExecuteScalar()! != 0;
     }
 

@@ -15,7 +15,7 @@ public sealed class FileOperations
 	private readonly Catalog _catalog;
 	private readonly Action<string>? _systemRecycle;
 	private readonly bool _discardInsteadOfRecycle;
-	public const string PartialSuffix = ".aeolis-part";
+	public const string PartialSuffix = ".quarovo-part";
 
 	public FileOperations(Catalog catalog, string libraryRoot,
 		Action<string>? systemRecycle = null, bool discardInsteadOfRecycle = false)
