@@ -126,7 +126,9 @@ public sealed class Importer(Catalog catalog,
             {
             try
             {
-                var result = ImportOne(sourceFile, o, ops, batch, ct);
+                // Files of one size take turns, so two copies of one file cannot both miss each other.
+                Outcome result;
+                lock (_sizeLocks[sourceFile.Length % _sizeLocks.Length]) result = ImportOne(sourceFile, o, ops, batch, ct);
                 switch (result)
                 {
                     case Outcome.Imported: Interlocked.Increment(ref imported); break;
