@@ -1,0 +1,55 @@
+using Microsoft.Data.Sqlite;
+
+namespace MediaManager.Core.Tests;
+
+/// <summary>A temporary folder holding a source, a library and a catalog; removed after the test.</summary>
+public sealed class Workspace : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("mm-").FullName;
+    public string Source => Path.Combine(Root, "source");
+    public string Library => Path.Combine(Root, "library");
+    public string Data => Path.Combine(Root, "data");
+    public Catalog Catalog { get; }
+
+    public Workspace() => Catalog = new Catalog(Path.Combine(Data, "catalog.db"));
+
+    /// <summary>Writes a text file under the root, optionally dated.</summary>
+    public string Write(string relative, string content, DateTime? modifiedUtc = null)
+    {
+        var path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        if (modifiedUtc is { } m) File.SetLastWriteTimeUtc(path, m);
+        return path;
+    }
+
+    /// <summary>Copies one of the shipped sample images under the root.</summary>
+    public string Sample(string name, string relative)
+    {
+        var path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", name), path);
+        return path;
+    }
+
+    public ImportOptions Options(ImportMode mode = ImportMode.Copy, Layout layout = Layout.ByKindAndYear)
+        => new() { SourceRoot = Source, LibraryRoot = Library, Mode = mode, Layout = layout };
+
+    public Task<ImportResult> Import(ImportOptions options, IProgress<ImportLogEntry>? log = null)
+        => new Importer(Catalog).RunAsync(options, log: log);
+
+    public MediaFile Entry(string path) => Catalog.GetByPath(path) ?? throw new InvalidOperationException(path);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(Root, true);
+    }
+}
+
+/// <summary>Collects reports as they are made, unlike <see cref="Progress{T}"/>, which posts them later.</summary>
+public sealed class Recorder<T> : IProgress<T>
+{
+    public List<T> Items { get; } = [];
+    public void Report(T value) { lock (Items) Items.Add(value); }
+}
