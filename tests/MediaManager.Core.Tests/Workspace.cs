@@ -32,6 +32,27 @@ public sealed class Workspace : IDisposable
         return path;
     }
 
+    /// <summary>
+    /// A scanned and analysed library of three photos (one with camera and GPS, a screenshot and
+    /// an AI export), a document, a spreadsheet, a source file and two junk files, each dated a
+    /// year apart. Returns the catalog entries by name.
+    /// </summary>
+    public async Task<Dictionary<string, MediaFile>> SampleLibrary()
+    {
+        static DateTime Year(int y) => new(y, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+        File.SetLastWriteTimeUtc(Sample("camera.jpg", "library/Photos/camera.jpg"), Year(2019));
+        File.SetLastWriteTimeUtc(Sample("screen.png", "library/Photos/screen.png"), Year(2021));
+        File.SetLastWriteTimeUtc(Sample("small.png", "library/Photos/Midjourney_cat.png"), Year(2022));
+        Write("library/Documents/report.pdf", new string('p', 40), Year(2018));
+        Write("library/Documents/budget.csv", new string('c', 20), Year(2023));
+        Write("library/Code/main.cs", new string('s', 10), Year(2024));
+        Write("library/Photos/._camera.jpg", "x", Year(2020));
+        Write("library/Photos/IMG_1.AAE", "xml", Year(2020));
+        await new LibraryScanner(Catalog).ScanAsync(Library);
+        await PhotoAnalyzer.RunPendingAsync(Catalog, null, default);
+        return Catalog.Page(new LibraryQuery(Junk: JunkFilter.Show), 0, 100).ToDictionary(f => f.Name);
+    }
+
     public ImportOptions Options(ImportMode mode = ImportMode.Copy, Layout layout = Layout.ByKindAndYear)
         => new() { SourceRoot = Source, LibraryRoot = Library, Mode = mode, Layout = layout };
 
