@@ -198,9 +198,7 @@ public class FileOperationsTests
         var ops = await Scanned(w);
         foreach (var path in new[] { keeper, copy, changed }) w.Catalog.SetFullHash(w.Entry(path).Id, FileHasher.FullHash(path));
         var group = new DuplicateGroup(w.Entry(keeper), [w.Entry(copy), w.Entry(changed)]);
-        var stamp = File.GetLastWriteTimeUtc(changed);
-        File.WriteAllText(changed, "SAME");
-        File.SetLastWriteTimeUtc(changed, stamp);
+        Workspace.Rewrite(changed, "SAME");
 
         var moved = ops.RecycleReviewedCopies(group, similar: false);
 

@@ -45,9 +45,7 @@ public class LibraryTests
         w.Catalog.SetFullHash(w.Entry(corrupt).Id, FileHasher.FullHash(corrupt));
         File.Delete(gone);
         File.AppendAllText(changed, "!");
-        var stamp = File.GetLastWriteTimeUtc(corrupt);
-        File.WriteAllText(corrupt, "bitrot!!");
-        File.SetLastWriteTimeUtc(corrupt, stamp);
+        Workspace.Rewrite(corrupt, "bitrot!!");
         w.Write("library/new.txt", "new");
         var health = new LibraryHealth(w.Catalog);
 

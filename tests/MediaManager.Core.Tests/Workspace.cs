@@ -23,6 +23,14 @@ public sealed class Workspace : IDisposable
         return path;
     }
 
+    /// <summary>Changes a file's bytes but not its modified time, as bit rot would.</summary>
+    public static void Rewrite(string path, string content)
+    {
+        var stamp = File.GetLastWriteTimeUtc(path);
+        File.WriteAllText(path, content);
+        File.SetLastWriteTimeUtc(path, stamp);
+    }
+
     /// <summary>Copies one of the shipped sample images under the root.</summary>
     public string Sample(string name, string relative)
     {
