@@ -1181,16 +1181,7 @@ WHERE id=$i
                 if (!keep.Contains(r.GetString(1))) stale.Add(r.GetInt64(0));
         }
 
-        using var tx = c.BeginTransaction();
-        foreach (var id in stale)
-        {
-            using var cmd = c.CreateCommand();
-            cmd.Transaction = tx;
-            cmd.CommandText = "DELETE FROM files WHERE id=$i";
-            cmd.Parameters.AddWithValue("$i", id);
-            cmd.ExecuteNonQuery();
-        }
-        tx.Commit();
+        DeleteMany(stale);
         return stale.Count;
     }
 
@@ -1199,12 +1190,18 @@ WHERE id=$i
     /// enumerate. Returns rows removed.</summary>
     public int PruneUnseen(string root, long scanToken)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = "DELETE FROM files WHERE status=0 AND scan<>$t AND path LIKE $p ESCAPE '\\'";
-        cmd.Parameters.AddWithValue("$t", scanToken);
-        cmd.Parameters.AddWithValue("$p", EscapeLike(WithSeparator(root)) + "%");
-        return cmd.ExecuteNonQuery();
+        var stale = new List<long>();
+        using (var c = Open())
+        using (var cmd = c.CreateCommand())
+        {
+            cmd.CommandText = "SELECT id FROM files WHERE status=0 AND scan<>$t AND path LIKE $p ESCAPE '\\'";
+            cmd.Parameters.AddWithValue("$t", scanToken);
+            cmd.Parameters.AddWithValue("$p", EscapeLike(WithSeparator(root)) + "%");
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) stale.Add(r.GetInt64(0));
+        }
+        DeleteMany(stale);
+        return stale.Count;
     }
 
     /// <summary>Recycled files whose deletion date is older than <paramref name="cutoffUtc"/> are due for permanent removal.</summary>

@@ -14,10 +14,18 @@ public class LibraryTests
         Assert.Equal([MediaKind.Image, MediaKind.Video, MediaKind.Audio, MediaKind.Document, MediaKind.Other],
             w.Catalog.Page(new LibraryQuery(Sort: SortOrder.Name), 0, 10).Select(f => f.Kind));
 
+        long photoId = w.Entry(photo).Id, videoId = w.Entry(Path.Combine(w.Library, "b.mp4")).Id;
+        w.Catalog.SetFavorite([photoId, videoId], true);
+        w.Catalog.SetTags([photoId], ["beach"]);
+        w.Catalog.SetOcrText([(photoId, "sign")]);
         File.Delete(photo);
         await scanner.ScanAsync(w.Library);
         Assert.Null(w.Catalog.GetByPath(photo));
         Assert.Equal(4, w.Catalog.Count());
+        Assert.Equal((false, 0, (0L, 0L)), (w.Catalog.IsFavorite(photoId), w.Catalog.TagsFor(photoId).Count, w.Catalog.OcrSummary()));
+
+        Assert.Equal(1, w.Catalog.Prune(Directory.GetFiles(w.Library).Where(p => !p.EndsWith(".mp4")), w.Library));
+        Assert.False(w.Catalog.IsFavorite(videoId));
     }
 
     [Fact]
