@@ -22,7 +22,7 @@ public static class FileHasher
 		var read = stream.Read(buffer, 0, buffer.Length);
 		hash.Append(buffer.AsSpan(0, read));
 
-		if (stream.Length > 2 * (long)Chunk)
+		if (stream.Length > Chunk)
 		{
 			stream.Seek(-Chunk, SeekOrigin.End);
 			read = stream.Read(buffer, 0, buffer.Length);
